@@ -87,17 +87,10 @@ namespace DRAVEVIO.Robotics.Paint.Net.Http
                     #region WHILE LOOP
                     try
                     {
-                        var request = CreateHttpWebRequestObject(uri, httpRequest);
-
                         // A challenge less than an hour old lets the header go out with the first
                         // request, sparing a 401 round trip.
-                        if ( ! string.IsNullOrEmpty( Parameters["cnonce"] ) )
-                        {
-                            if ( DateTime.Now.Subtract( _cnonceDate ).TotalHours < 1 )
-                            {
-                                request.Headers.Add( "Authorization", ComputeDigestHeader( uri, httpRequest ) );
-                            }
-                        }
+                        var upFront = ! string.IsNullOrEmpty( Parameters["cnonce"] ) && DateTime.Now.Subtract( _cnonceDate ).TotalHours < 1;
+                        var request = CreateHttpWebRequestObject(uri, httpRequest, upFront);
 
                         try
                         {
