@@ -262,7 +262,7 @@ namespace DRAVEVIO.Robotics.Paint.Net.Http
         }
 
         /// <summary>
-        /// Method, uri and nc are stored before the digest is computed because the digest covers
+        /// Method, uri, entity and nc are stored before the digest is computed because the digest covers
         /// them. The uri is path and query only, for example /rw/system?json=1, and must match the
         /// request line.
         /// </summary>
@@ -270,6 +270,7 @@ namespace DRAVEVIO.Robotics.Paint.Net.Http
         {
             Parameters[ "method" ] = httpRequest.Method;
             Parameters[ "uri" ] = uri.PathAndQuery;
+            Parameters[ "entity" ] = Convert.ToString( httpRequest.GetEntity );
 
             Parameters[ "nc" ] = string.Format( "{0:x8}", _nc = _nc + 1 );
 

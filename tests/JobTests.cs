@@ -148,5 +148,18 @@ namespace DRAVEVIO.Robotics.Paint.Tests
                 Assert.Throws<HttpClientException>(() => Send(new RobHttpClient(User, Password), url, "GET"));
             }
         }
+
+        [Theory]
+        [InlineData("auth-int", "")]
+        [InlineData("auth", "MD5-sess")]
+        public void DigestVariantsAreAnswered(string qop, string algorithm)
+        {
+            var url = StartStub(qop, algorithm) + "rw/brush";
+            var client = new RobHttpClient(User, Password);
+
+            Assert.Equal("204 ", Send(client, url, "POST", "color", "red", "width", "3"));
+            Assert.Equal("200 color=red&width=3", Send(client, url, "GET"));
+            Assert.Equal(1, Unauthorized());
+        }
     }
 }
