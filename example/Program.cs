@@ -60,7 +60,7 @@ namespace DRAVEVIO.Robotics.Paint.Example
         private static string Status(WebException e)
         {
             var response = e == null ? null : e.Response as HttpWebResponse;
-            return response == null ? "" : ", HTTP " + (int)response.StatusCode;
+            return response == null ? "" : " (HTTP " + (int)response.StatusCode + ")";
         }
     }
 }
