@@ -209,11 +209,6 @@ namespace DRAVEVIO.Robotics.Paint.Net.Http
             return text.ToString();
         }
 
-        private HttpWebRequest CreateHttpWebRequestObject(Uri uri, HttpRequest httpRequest)
-        {
-            return CreateHttpWebRequestObject( uri, httpRequest, false );
-        }
-
         /// <summary>
         /// The body is written here, so headers such as cookies and Authorization must be set
         /// before the request stream is opened.
