@@ -21,14 +21,13 @@ namespace DRAVEVIO.Robotics.Paint.Tests
         private const string Password = "secret";
         private readonly StringWriter _stubLog = new StringWriter();
         private ControllerStub _stub;
-        private string _url;
 
         private string StartStub(string qop = "auth", string algorithm = "")
         {
-            _url = "http://127.0.0.1:" + FreePort() + "/";
-            _stub = new ControllerStub(_url, User, Password, qop, algorithm, TextWriter.Synchronized(_stubLog));
+            var url = "http://127.0.0.1:" + FreePort() + "/";
+            _stub = new ControllerStub(url, User, Password, qop, algorithm, TextWriter.Synchronized(_stubLog));
             _stub.Start();
-            return _url;
+            return url;
         }
 
         public void Dispose()
