@@ -101,8 +101,8 @@ namespace DRAVEVIO.Robotics.Paint.Stubs
                 var nonce = NewRandom();
                 _nonces[nonce] = 0;
                 response.StatusCode = 401;
-                response.AddHeader("WWW-Authenticate", string.Format("Digest realm=\"{0}\", nonce=\"{1}\", qop=\"{2}\"{3}",
-                    Realm, nonce, _qop, _algorithm == "MD5-sess" ? ", algorithm=\"MD5-sess\"" : ""));
+                response.AddHeader("WWW-Authenticate", string.Format("Digest realm=\"{0}\", nonce=\"{1}\"{2}{3}",
+                    Realm, nonce, _qop == "" ? "" : ", qop=\"" + _qop + "\"", _algorithm == "MD5-sess" ? ", algorithm=\"MD5-sess\"" : ""));
                 text = "Unauthorized";
             }
             else
@@ -147,7 +147,8 @@ namespace DRAVEVIO.Robotics.Paint.Stubs
 
         /// <summary>
         /// Checks a Digest Authorization header against the user and password, with a nonce issued
-        /// here: MD5(HA1:nonce:nc:cnonce:qop:HA2), with the request's own path and query in HA2.
+        /// here: MD5(HA1:nonce:nc:cnonce:qop:HA2), or MD5(HA1:nonce:HA2) when no qop is asked for, with
+        /// the request's own path and query in HA2.
         /// </summary>
         private bool Authenticated(string authorization, string method, string uri, string body)
         {
@@ -160,11 +161,11 @@ namespace DRAVEVIO.Robotics.Paint.Stubs
                 fields[match.Groups[1].Value] = match.Groups[2].Success ? match.Groups[2].Value : match.Groups[3].Value;
             }
 
-            string user, nonce, nc, cnonce, response;
+            string user, nonce, response, nc = "", cnonce = "";
             if (!fields.TryGetValue("username", out user) || user != _user
                 || !fields.TryGetValue("nonce", out nonce) || !_nonces.ContainsKey(nonce)
-                || !fields.TryGetValue("nc", out nc)
-                || !fields.TryGetValue("cnonce", out cnonce) || !fields.TryGetValue("response", out response))
+                || !fields.TryGetValue("response", out response)
+                || _qop != "" && (!fields.TryGetValue("nc", out nc) || !fields.TryGetValue("cnonce", out cnonce)))
                 return false;
 
             var ha1 = Md5(_user + ":" + Realm + ":" + _password);
@@ -173,8 +174,10 @@ namespace DRAVEVIO.Robotics.Paint.Stubs
             var ha2 = Md5(method + ":" + uri + (_qop == "auth-int" ? ":" + Md5(body) : ""));
 
             // A nonce count that isn't higher than the last one seen with this nonce is a replay.
-            var count = Convert.ToInt64(nc, 16);
-            if (response != Md5(string.Join(":", ha1, nonce, nc, cnonce, _qop, ha2)) || count <= _nonces[nonce])
+            // Without qop there is no count: MD5(HA1:nonce:HA2).
+            var count = _qop == "" ? _nonces[nonce] + 1 : Convert.ToInt64(nc, 16);
+            var expected = _qop == "" ? string.Join(":", ha1, nonce, ha2) : string.Join(":", ha1, nonce, nc, cnonce, _qop, ha2);
+            if (response != Md5(expected) || count <= _nonces[nonce])
                 return false;
             _nonces[nonce] = count;
             return true;
