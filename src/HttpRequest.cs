@@ -143,7 +143,7 @@ namespace DRAVEVIO.Robotics.Paint.Net.Http
 
         internal static HttpRequest CreateWebSocketRequest(Uri uri)
         {
-            var httpRequest = new HttpRequest(uri.PathAndQuery);
+            var httpRequest = new HttpRequest(uri.AbsoluteUri, "GET");
             httpRequest.AddParameter("Upgrade", "websocket");
             httpRequest.AddParameter("Connection", "Upgrade");
             httpRequest.AddParameter("Host", uri.Port == 80 ? uri.DnsSafeHost : uri.Authority);

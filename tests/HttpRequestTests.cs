@@ -22,6 +22,14 @@ namespace DRAVEVIO.Robotics.Paint.Tests
             Assert.Equal("http://127.0.0.1/rw a%20b=x%26y&c=1", request.ToString());
             Assert.Throws<ArgumentException>(() => request.AddParameter("c", "2"));
         }
+
+        [Fact]
+        public void WebSocketRequestKeepsTheWholeUrlAndIsAGet()
+        {
+            var request = HttpRequest.CreateWebSocketRequest(new Uri("http://127.0.0.1:8080/poll?x=1"));
+            Assert.Equal("http://127.0.0.1:8080/poll?x=1", request.GetUri().ToString());
+            Assert.Equal("GET", request.Method);
+        }
     }
 
     public class ExtTests
