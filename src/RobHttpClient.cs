@@ -367,8 +367,8 @@ namespace DRAVEVIO.Robotics.Paint.Net.Http
         }
 
         /// <summary>
-        /// Matches only quoted values such as nonce="abc". A missing or unquoted attribute gives an
-        /// empty string, not null.
+        /// Matches only quoted values such as nonce="abc". A missing or unquoted attribute gives null,
+        /// so it is left out of the Authorization header and the digest.
         /// </summary>
         private string GetDigestHeaderAttribute(string attributeName, string digestAuthHeader)
         {
@@ -379,7 +379,7 @@ namespace DRAVEVIO.Robotics.Paint.Net.Http
                 return matcher.Groups[ 1 ].Value;
             }
 
-            return string.Empty;
+            return null;
         }
 
         private static void LogRequest(HttpWebRequest request)

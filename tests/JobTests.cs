@@ -151,6 +151,7 @@ namespace DRAVEVIO.Robotics.Paint.Tests
         [Theory]
         [InlineData("auth-int", "")]
         [InlineData("auth", "MD5-sess")]
+        [InlineData("", "")]
         public void DigestVariantsAreAnswered(string qop, string algorithm)
         {
             var url = StartStub(qop, algorithm) + "rw/brush";
