@@ -110,6 +110,8 @@ namespace DRAVEVIO.Robotics.Paint.Net.Http
                                 _cookieManager.StoreCookies(webException.Response.Headers);
 
                                 string digestAuthHeader = webException.Response.Headers["WWW-Authenticate"];
+                                // The challenge is answered by a new request, so its response frees its connection.
+                                webException.Response.Close();
                                 Log.Msg( Log.Severity.Debug, "WWW-Authenticate: " + digestAuthHeader );
 
                                 Parameters["realm"] = GetDigestHeaderAttribute( "realm", digestAuthHeader );
@@ -184,6 +186,7 @@ namespace DRAVEVIO.Robotics.Paint.Net.Http
                     }
                     #endregion
 
+                    webResponse.Close();
                     throw new HttpClientException("Error: Either authentication failed, authorization failed or the resource doesn't exist");
                 }
                 throw new HttpClientException("Error: Either authentication failed, authorization failed or the resource doesn't exist");
