@@ -40,7 +40,7 @@ namespace DRAVEVIO.Robotics.Paint.Net.Http
         /// Keeps this instance's pooled connections apart from others. It is replaced after a
         /// timeout so later requests open fresh connections.
         /// </summary>
-        private string connectionGrup = Guid.NewGuid().ToString();
+        private string connectionGroup = Guid.NewGuid().ToString();
         private readonly CookieManager _cookieManager = new CookieManager();
         private string _contentType = "application/x-www-form-urlencoded; charset=utf-8";
         private readonly object _lockObject = new object();
@@ -225,7 +225,7 @@ namespace DRAVEVIO.Robotics.Paint.Net.Http
             httpWebRequest.AllowAutoRedirect = false;
             httpWebRequest.Method = httpRequest.Method;
             httpWebRequest.PreAuthenticate = true;
-            httpWebRequest.ConnectionGroupName = connectionGrup;
+            httpWebRequest.ConnectionGroupName = connectionGroup;
             httpWebRequest.UserAgent = "PxTPU";
 
             _cookieManager.PublishCookies( httpWebRequest.Headers );
@@ -402,7 +402,7 @@ namespace DRAVEVIO.Robotics.Paint.Net.Http
                 try
                 {
                     Log.Msg(Log.Severity.Warning, "LogResponseError", "new connectionGroup");
-                    connectionGrup = Guid.NewGuid().ToString();
+                    connectionGroup = Guid.NewGuid().ToString();
                 }
                 catch (Exception ex2)
                 {
