@@ -50,7 +50,7 @@ namespace DRAVEVIO.Robotics.Paint.Net.Http
         {
             get
             {
-                return System.Text.Encoding.ASCII.GetBytes( ToFormData() as string );
+                return System.Text.Encoding.ASCII.GetBytes( ToFormData() );
             }
         }
 
@@ -91,7 +91,7 @@ namespace DRAVEVIO.Robotics.Paint.Net.Http
         /// Keys and values are percent-escaped, so name "a b" with value "x&amp;y" gives
         /// a%20b=x%26y. A null value throws here.
         /// </summary>
-        private Object ToFormData()
+        private String ToFormData()
         {
             if ( null == _nvPair )
                 return string.Empty;
