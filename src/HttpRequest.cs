@@ -109,13 +109,13 @@ namespace DRAVEVIO.Robotics.Paint.Net.Http
         /// For example, ["a=1","b=2"] joined with "&amp;" gives a=1&amp;b=2, and an empty list
         /// gives "".
         /// </summary>
-        private String Join(String str, List<String> pairs)
+        private String Join(String separator, List<String> pairs)
         {
             String joined = string.Empty;
             foreach ( var pair in pairs )
             {
                 if ( joined.Length > 0 )
-                    joined += str;
+                    joined += separator;
                 joined += pair;
             }
 

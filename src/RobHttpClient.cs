@@ -323,11 +323,11 @@ namespace DRAVEVIO.Robotics.Paint.Net.Http
             var ha1 = hash( a1 );
             var ha2 = hash( a2 );
 
-            var sb = qop != null
+            var data = qop != null
                          ? string.Format( "{0}:{1}:{2}:{3}:{4}", nonce, nc, cnonce, qop, ha2 )
                          : string.Format( "{0}:{1}", nonce, ha2 );
 
-            return hash( string.Format( "{0}:{1}", ha1, sb ) );
+            return hash( string.Format( "{0}:{1}", ha1, data ) );
         }
 
         /// <summary>
